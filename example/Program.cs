@@ -7,9 +7,7 @@ using System.Linq;
 namespace Jalnovik.EDS.MathCADDriver.Example
 {
     /// <summary>
-    /// Reads a sheet's parameters, then recalculates it with the alias=value pairs given. The
-    /// driver's eviction thread runs for the life of the process, so every way out is
-    /// Environment.Exit.
+    /// Reads a sheet's parameters, then recalculates it with the alias=value pairs given.
     /// </summary>
     class Program
     {
@@ -30,7 +28,6 @@ namespace Jalnovik.EDS.MathCADDriver.Example
             response = MathCadCalculator.Calculate(fileName, inputs, null, out err);
             Console.WriteLine("calculated with " + string.Join(" ", args.Skip(1)) + ":");
             Print(response, err, Path.ChangeExtension(sheet, ".calculated.pdf"));
-            Environment.Exit(0);
         }
 
         static void Print(GetMathCADParamResponse response, string err, string pdfFileName)

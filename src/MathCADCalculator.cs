@@ -2,6 +2,7 @@ using Ptc.MathcadPrime.Automation;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -34,8 +35,7 @@ namespace Jalnovik.EDS.MathCADDriver
 
     /// <summary>
     /// Hosts one shared application instance and a cache of open sheets keyed by file name. The
-    /// cache is a plain Dictionary that the eviction thread and callers both touch, with no
-    /// locking.
+    /// eviction thread and callers touch the cache and its sheets only while holding a lock on it.
     /// </summary>
     public static class MathCadCalculator
     {
@@ -88,21 +88,26 @@ namespace Jalnovik.EDS.MathCADDriver
             {
                 // Start is attempted only once: after a failure, startException stays set, so
                 // every later call returns null instead of retrying.
-                if (string.IsNullOrEmpty(startException) && _mcApp == null)
+                lock (workSheets)
                 {
-                    try
+                    if (string.IsNullOrEmpty(startException) && _mcApp == null)
                     {
-                        _mcApp = new ApplicationCreatorClass();
-                        _mcApp.Visible = true;
-                        // The eviction thread is started here, on the first successful creation,
-                        // so it runs once per process.
-                        thread = new Thread(CheckWorksheets);
-                        thread.Name = "CheckWorksheets";
-                        thread.Start();
-                    }
-                    catch (Exception ex)
-                    {
-                        startException = ex.ToString();
+                        try
+                        {
+                            _mcApp = new ApplicationCreatorClass();
+                            _mcApp.Visible = true;
+                            // The eviction thread is started here, on the first successful creation,
+                            // so it runs once per process, in the background so it does not keep
+                            // the host process alive.
+                            thread = new Thread(CheckWorksheets);
+                            thread.Name = "CheckWorksheets";
+                            thread.IsBackground = true;
+                            thread.Start();
+                        }
+                        catch (Exception ex)
+                        {
+                            startException = ex.ToString();
+                        }
                     }
                 }
 
@@ -121,23 +126,35 @@ namespace Jalnovik.EDS.MathCADDriver
                 // Only the open-sheet count of the application decides eviction. With 35 open
                 // sheets, closeCount is 5, and the 5 cached sheets with the oldest LastUseTime are
                 // closed.
-                if (mcApp.Worksheets.Count > 30)
+                // A failure, such as the application or a sheet closed by the user, is left for
+                // the next check instead of ending the process.
+                try
                 {
-                    var closeCount = mcApp.Worksheets.Count - 30;
-                    // Eviction is skipped unless the cache holds more entries than closeCount.
-                    // Sheets opened outside the cache count toward the limit but are never closed
-                    // here.
-                    if (workSheets.Count > closeCount)
+                    lock (workSheets)
                     {
-                        // ToList takes a snapshot first, so removing entries inside ForEach does
-                        // not change the collection being iterated.
-                        workSheets.OrderBy(o => o.Value.LastUseTime).Take(closeCount).ToList().ForEach(w =>
+                        if (mcApp.Worksheets.Count > 30)
+                        {
+                            var closeCount = mcApp.Worksheets.Count - 30;
+                            // Eviction is skipped unless the cache holds more entries than closeCount.
+                            // Sheets opened outside the cache count toward the limit but are never closed
+                            // here.
+                            if (workSheets.Count > closeCount)
                             {
-                                w.Value.worksheet.Close(SaveOption.Discard);
-                                workSheets.Remove(w.Key);
-                            });
-                    }
+                                // ToList takes a snapshot first, so removing entries inside ForEach does
+                                // not change the collection being iterated. An entry is removed before
+                                // its sheet is closed, so a sheet that fails to close is not retried.
+                                workSheets.OrderBy(o => o.Value.LastUseTime).Take(closeCount).ToList().ForEach(w =>
+                                    {
+                                        workSheets.Remove(w.Key);
+                                        w.Value.worksheet.Close(SaveOption.Discard);
+                                    });
+                            }
 
+                        }
+                    }
+                }
+                catch (Exception)
+                {
                 }
 
                 // The limit is checked once a minute, so the sheet count can go above 30 between
@@ -171,29 +188,32 @@ namespace Jalnovik.EDS.MathCADDriver
 
                 File.WriteAllBytes(tempFileName, fileContent);
 
-                var openOption = mcApp.CreateWorksheetReadonlyOptions();
-
-                var worksheet = mcApp.OpenEx(tempFileName, openOption);
-
-                var parameters = GetParameters(worksheet);
-
                 // The PDF goes next to the temp sheet under the same GUID base name, so it can be
                 // found and deleted afterwards.
                 var pdfFileName = Path.Combine(Path.GetDirectoryName(tempFileName) , Path.GetFileNameWithoutExtension(tempFileName) + ".pdf");
+                IMathcadPrimeWorksheet3 worksheet = null;
+                try
+                {
+                    var openOption = mcApp.CreateWorksheetReadonlyOptions();
 
-                worksheet.SaveAs(pdfFileName);
+                    worksheet = mcApp.OpenEx(tempFileName, openOption);
 
-                response.PdfFileContent = File.ReadAllBytes(pdfFileName);
+                    var parameters = GetParameters(worksheet);
 
-                // The temp files are only deleted on success. An exception leaves them, and
-                // possibly the open sheet, behind.
-                File.Delete(pdfFileName);
-                worksheet.Close(SaveOption.Discard);
+                    worksheet.SaveAs(pdfFileName);
 
+                    response.PdfFileContent = File.ReadAllBytes(pdfFileName);
 
-                File.Delete(tempFileName);
-
-                response.Parameters = parameters;
+                    response.Parameters = parameters;
+                }
+                finally
+                {
+                    // The temp files, and the sheet when it opened, are removed on failure too.
+                    File.Delete(pdfFileName);
+                    if (worksheet != null)
+                        worksheet.Close(SaveOption.Discard);
+                    File.Delete(tempFileName);
+                }
             }
             catch (Exception ex)
             {
@@ -255,33 +275,36 @@ namespace Jalnovik.EDS.MathCADDriver
                 return true;
             }
 
-            // Cache hits are keyed by name only, so a changed file with the same name is not
-            // reopened.
-            if (workSheets.ContainsKey(fileName))
+            lock (workSheets)
             {
-                return true;
-            }
-            var tempFileName = Path.Combine(workPath, fileName);
-            // Rejects names such as "..\\x.mcdx" that would resolve outside workPath.
-            if (!IsInWorkPath(tempFileName))
-            {
+                // Cache hits are keyed by name only, so a changed file with the same name is not
+                // reopened.
+                if (workSheets.ContainsKey(fileName))
+                {
+                    return true;
+                }
+                var tempFileName = Path.Combine(workPath, fileName);
+                // Rejects names such as "..\\x.mcdx" that would resolve outside workPath.
+                if (!IsInWorkPath(tempFileName))
+                {
+                    return false;
+                }
+                if (File.Exists(tempFileName))
+                {
+                    var openOption = mcApp.CreateWorksheetReadonlyOptions();
+
+                    var worksheet = mcApp.OpenEx(tempFileName, openOption);
+
+                    MathCADWorkSheetEx ws = new MathCADWorkSheetEx();
+                    ws.worksheet = worksheet;
+                    ws.FileName = fileName;
+                    ws.LastUseTime = DateTime.Now;
+                    workSheets [fileName] = ws;
+
+                    return true;
+                }
                 return false;
             }
-            if (File.Exists(tempFileName))
-            {
-                var openOption = mcApp.CreateWorksheetReadonlyOptions();
-
-                var worksheet = mcApp.OpenEx(tempFileName, openOption);
-
-                MathCADWorkSheetEx ws = new MathCADWorkSheetEx();
-                ws.worksheet = worksheet;
-                ws.FileName = fileName;
-                ws.LastUseTime = DateTime.Now;
-                workSheets [fileName] = ws;
-
-                return true;
-            }
-            return false;
         }
 
         /// <summary>
@@ -295,28 +318,31 @@ namespace Jalnovik.EDS.MathCADDriver
                 return;
             }
 
-            if (!workSheets.ContainsKey(fileName))
+            lock (workSheets)
             {
-                var tempFileName = Path.Combine(workPath, fileName);
-                if (!IsInWorkPath(tempFileName))
-                    throw new ArgumentException("file name:" + fileName + " is outside the work path.", "fileName");
+                if (!workSheets.ContainsKey(fileName))
+                {
+                    var tempFileName = Path.Combine(workPath, fileName);
+                    if (!IsInWorkPath(tempFileName))
+                        throw new ArgumentException("file name:" + fileName + " is outside the work path.", "fileName");
 
-                // An existing file is removed before writing, so the stored sheet always matches
-                // the content just uploaded.
-                if (File.Exists(tempFileName))
-                    File.Delete(tempFileName);
+                    // An existing file is removed before writing, so the stored sheet always matches
+                    // the content just uploaded.
+                    if (File.Exists(tempFileName))
+                        File.Delete(tempFileName);
 
-                File.WriteAllBytes(tempFileName, fileContent);
+                    File.WriteAllBytes(tempFileName, fileContent);
 
-                var openOption = mcApp.CreateWorksheetReadonlyOptions();
+                    var openOption = mcApp.CreateWorksheetReadonlyOptions();
 
-                var worksheet = mcApp.OpenEx(tempFileName, openOption);
+                    var worksheet = mcApp.OpenEx(tempFileName, openOption);
 
-                MathCADWorkSheetEx ws = new MathCADWorkSheetEx();
-                ws.worksheet = worksheet;
-                ws.FileName = fileName;
-                ws.LastUseTime = DateTime.Now;
-                workSheets[fileName] = ws;
+                    MathCADWorkSheetEx ws = new MathCADWorkSheetEx();
+                    ws.worksheet = worksheet;
+                    ws.FileName = fileName;
+                    ws.LastUseTime = DateTime.Now;
+                    workSheets[fileName] = ws;
+                }
             }
         }
 
@@ -346,66 +372,71 @@ namespace Jalnovik.EDS.MathCADDriver
                     return null;
                 }
 
-                if (!workSheets.ContainsKey(fileName))
+                // The lock keeps eviction and other callers off the sheet until its values and PDF
+                // are read.
+                lock (workSheets)
                 {
-                    err = "file name:" + fileName + " can't find!";
-                    return null;
-                }
-
-                var ws = workSheets[fileName];
-                // Touching LastUseTime here keeps sheets in active use from being evicted first.
-                ws.LastUseTime = DateTime.Now;
-                var worksheet = ws.worksheet;
-                var parameters = GetParameters(worksheet);
-
-                if (getParameterUnitHandler != null)
-                {
-                    // The handler receives only the names of sheet parameters the caller supplied
-                    // values for, without duplicates.
-                    var parameterUnits=getParameterUnitHandler(parameters.Where(o => inputParameters.ContainsKey(o.ParameterName)).Select(o => o.ParameterName).Distinct().ToList());
-                    if (parameterUnits != null)
+                    if (!workSheets.ContainsKey(fileName))
                     {
-                        foreach (var parameter in parameters)
+                        err = "file name:" + fileName + " can't find!";
+                        return null;
+                    }
+
+                    var ws = workSheets[fileName];
+                    // Touching LastUseTime here keeps sheets in active use from being evicted first.
+                    ws.LastUseTime = DateTime.Now;
+                    var worksheet = ws.worksheet;
+                    var parameters = GetParameters(worksheet);
+
+                    if (getParameterUnitHandler != null)
+                    {
+                        // The handler receives only the names of sheet parameters the caller supplied
+                        // values for, without duplicates.
+                        var parameterUnits=getParameterUnitHandler(parameters.Where(o => inputParameters.ContainsKey(o.ParameterName)).Select(o => o.ParameterName).Distinct().ToList());
+                        if (parameterUnits != null)
                         {
-                            // Empty overrides and the count-like units "NONE", "EA" and "件" are
-                            // ignored, so the sheet's own unit stays in effect.
-                            if (parameterUnits.ContainsKey(parameter.ParameterName)
-                            && !string.IsNullOrEmpty(parameterUnits[parameter.ParameterName])
-                            && parameterUnits[parameter.ParameterName].ToUpper()!="NONE"
-                            && parameterUnits[parameter.ParameterName].ToUpper()!="EA"
-                            && parameterUnits[parameter.ParameterName].ToUpper()!="件")
+                            foreach (var parameter in parameters)
                             {
-                                parameter.Units = parameterUnits[parameter.ParameterName];
+                                // Empty overrides and the count-like units "NONE", "EA" and "件" are
+                                // ignored, so the sheet's own unit stays in effect.
+                                if (parameterUnits.ContainsKey(parameter.ParameterName)
+                                && !string.IsNullOrEmpty(parameterUnits[parameter.ParameterName])
+                                && parameterUnits[parameter.ParameterName].ToUpper()!="NONE"
+                                && parameterUnits[parameter.ParameterName].ToUpper()!="EA"
+                                && parameterUnits[parameter.ParameterName].ToUpper()!="件")
+                                {
+                                    parameter.Units = parameterUnits[parameter.ParameterName];
+                                }
                             }
                         }
                     }
-                }
 
-                foreach (var parameter in parameters)
-                {
-                    if (parameter.IsInput && inputParameters.ContainsKey(parameter.ParameterName))
+                    foreach (var parameter in parameters)
                     {
-                        SetValue(worksheet, parameter.ParameterName, inputParameters[parameter.ParameterName], parameter.Units, parameter.DataType);
+                        if (parameter.IsInput && inputParameters.ContainsKey(parameter.ParameterName))
+                        {
+                            SetValue(worksheet, parameter.ParameterName, inputParameters[parameter.ParameterName], parameter.Units, parameter.DataType);
+                        }
                     }
+
+                    // Synchronize recalculates the sheet, so outputs read afterwards reflect the new
+                    // inputs.
+                    worksheet.Synchronize();
+                    response.Parameters = GetParameters(worksheet);
+
+                    // A fresh GUID name keeps simultaneous calculations on the same sheet from sharing
+                    // a PDF path.
+                    var pdfFileName = Path.Combine(Path.GetDirectoryName(ws.worksheet.FullName), Guid.NewGuid().ToString() + ".pdf");
+
+                    worksheet.SaveAs(pdfFileName);
+
+                    response.PdfFileContent = File.ReadAllBytes(pdfFileName);
+
+                    File.Delete(pdfFileName);
+
+
+                    return response;
                 }
-
-                // Synchronize recalculates the sheet, so outputs read afterwards reflect the new
-                // inputs.
-                worksheet.Synchronize();
-                response.Parameters = GetParameters(worksheet);
-
-                // A fresh GUID name keeps simultaneous calculations on the same sheet from sharing
-                // a PDF path.
-                var pdfFileName = Path.Combine(Path.GetDirectoryName(ws.worksheet.FullName), Guid.NewGuid().ToString() + ".pdf");
-
-                worksheet.SaveAs(pdfFileName);
-
-                response.PdfFileContent = File.ReadAllBytes(pdfFileName);
-
-                File.Delete(pdfFileName);
-
-
-                return response;
             }
             catch (Exception ex)
             {
@@ -434,9 +465,9 @@ namespace Jalnovik.EDS.MathCADDriver
                     foreach (var v in vs)
                     {
                         double d = 0;
-                        // Text that fails to parse becomes 0, and parsing uses the current
-                        // culture.
-                        double.TryParse(v, out d);
+                        // Text that fails to parse becomes 0, and parsing uses the invariant
+                        // culture, so a decimal comma never meets the cell separator.
+                        double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
                         temp.Add(d);
                     }
                     rs.Add(temp);
@@ -493,9 +524,9 @@ namespace Jalnovik.EDS.MathCADDriver
                         double d = 0;
                         result.MatrixResult.GetMatrixElement(i, j, ref d);
 
-                        // Cells are written with current-culture formatting, and each row ends
-                        // with a newline, including the last one.
-                        row = row + d.ToString() + ",";
+                        // Cells are written with invariant formatting, and each row ends with a
+                        // newline, including the last one.
+                        row = row + d.ToString(CultureInfo.InvariantCulture) + ",";
                     }
                     row = row.TrimEnd(new[] { ',' });
                     sb.Append(row+Environment.NewLine);

@@ -1,5 +1,6 @@
 using Jalnovik.EDS.MathCADDriver;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -90,6 +91,27 @@ namespace Jalnovik.EDS.MathCADDriver.Tests
             Assert.Null(MathCadCalculator.Calculate("nope.mcdx", inputs, null, out err));
             Assert.Equal("file name:nope.mcdx can't find!", err);
             Assert.Throws<ArgumentException>(() => MathCadCalculator.PutFile(Sheet, "../x.mcdx"));
+
+            // Callers that put and calculate one sheet at the same time each get their own inputs back.
+            var go = new ManualResetEventSlim();
+            var results = new ConcurrentQueue<(int L, GetMathCADParamResponse Response)>();
+            var threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+            {
+                go.Wait();
+                for (int i = t * 10; i < t * 10 + 10; i++)
+                {
+                    MathCadCalculator.PutFile(Sheet, "shared.mcdx");
+                    results.Enqueue((i, MathCadCalculator.Calculate("shared.mcdx", new Dictionary<string, string> { { "L", i.ToString() } }, null, out _)));
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            go.Set();
+            threads.ForEach(t => t.Join());
+            foreach (var (l, own) in results)
+            {
+                Assert.Equal(new[] { l.ToString(), (2 * l).ToString() }, own.Parameters.Where(p => p.ParameterName == "L" || p.ParameterName == "A").Select(p => p.Value));
+                Assert.Contains("(L = " + l + " m)", Encoding.Latin1.GetString(own.PdfFileContent));
+            }
         }
 
         [Fact]

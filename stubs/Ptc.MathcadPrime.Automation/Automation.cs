@@ -89,7 +89,9 @@ namespace Ptc.MathcadPrime.Automation
                 worksheet.Regions.Add(region);
             }
             worksheet.Synchronize();
-            worksheets.Add(worksheet);
+            // The program takes one call at a time, so callers on several threads share the list safely.
+            lock (worksheets)
+                worksheets.Add(worksheet);
             return worksheet;
         }
     }
@@ -290,7 +292,8 @@ namespace Ptc.MathcadPrime.Automation
 
         public void Close(SaveOption option)
         {
-            application.Worksheets.Remove(this);
+            lock (application.Worksheets)
+                application.Worksheets.Remove(this);
         }
 
         private ValueResult Input(string alias)
