@@ -88,25 +88,30 @@ namespace Jalnovik.EDS.MathCADDriver
             {
                 // Start is attempted only once: after a failure, startException stays set, so
                 // every later call returns null instead of retrying.
-                lock (workSheets)
+                if (string.IsNullOrEmpty(startException) && _mcApp == null)
                 {
-                    if (string.IsNullOrEmpty(startException) && _mcApp == null)
+                    // The lock is taken only while nothing is started yet, and the test is
+                    // repeated under it so that concurrent first callers start one application.
+                    lock (workSheets)
                     {
-                        try
+                        if (string.IsNullOrEmpty(startException) && _mcApp == null)
                         {
-                            _mcApp = new ApplicationCreatorClass();
-                            _mcApp.Visible = true;
-                            // The eviction thread is started here, on the first successful creation,
-                            // so it runs once per process, in the background so it does not keep
-                            // the host process alive.
-                            thread = new Thread(CheckWorksheets);
-                            thread.Name = "CheckWorksheets";
-                            thread.IsBackground = true;
-                            thread.Start();
-                        }
-                        catch (Exception ex)
-                        {
-                            startException = ex.ToString();
+                            try
+                            {
+                                _mcApp = new ApplicationCreatorClass();
+                                _mcApp.Visible = true;
+                                // The eviction thread is started here, on the first successful creation,
+                                // so it runs once per process, in the background so it does not keep
+                                // the host process alive.
+                                thread = new Thread(CheckWorksheets);
+                                thread.Name = "CheckWorksheets";
+                                thread.IsBackground = true;
+                                thread.Start();
+                            }
+                            catch (Exception ex)
+                            {
+                                startException = ex.ToString();
+                            }
                         }
                     }
                 }
