@@ -124,7 +124,7 @@ namespace Jalnovik.EDS.MathCADDriver
         private static void CheckWorksheets()
         {
             // Reading mcApp here makes sure the instance exists before the loop tests it.
-            var tapp = mcApp;
+            _ = mcApp;
 
             while (string.IsNullOrEmpty(startException) && mcApp != null)
             {
@@ -181,7 +181,7 @@ namespace Jalnovik.EDS.MathCADDriver
             err = null;
             try
             {
-                var tapp = mcApp;
+                _ = mcApp;
                 if (!string.IsNullOrEmpty(startException))
                 {
                     err = startException;
@@ -370,7 +370,7 @@ namespace Jalnovik.EDS.MathCADDriver
             GetMathCADParamResponse response = new GetMathCADParamResponse();
             try
             {
-                var tapp = mcApp;
+                _ = mcApp;
                 if (!string.IsNullOrEmpty(startException))
                 {
                     err = startException;
